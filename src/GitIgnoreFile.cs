@@ -1,0 +1,201 @@
+using System;
+using System.IO;
+using Lidgren.Core;
+using System.Diagnostics.CodeAnalysis;
+using DotNet.Globbing;
+
+namespace DiffCore
+{
+	public class GitIgnoreFile
+	{
+		[SuppressMessage("Style", "IDE0060:Remove unused parameter", Justification = "<Pending>")]
+		enum GitMatchType
+		{
+			/// <summary>
+			/// Any match
+			/// </summary>
+			Any,
+
+			/// <summary>
+			/// Match file or directory exactly, no wildcards
+			/// </summary>
+			ExactMatch,
+
+			/// <summary>
+			/// Match file or directory: [pattern]*
+			/// </summary>
+			MatchStart,
+
+			/// <summary>
+			/// Match file: *[pattern]
+			/// </summary>
+			MatchEnd,
+
+			/// <summary>
+			/// Match anywhere in relative base path
+			/// </summary>
+			MatchAnywhere,
+
+			/// <summary>
+			/// GLOB expression
+			/// </summary>
+			Glob
+		}
+
+		struct GitRule
+		{
+			public bool IsNegate;
+
+			public GitMatchType DirType;
+			public string DirPattern;
+			public Glob DirGlob;
+
+			public GitMatchType FileType;
+			public string FilePattern;
+			public Glob FileGlob;
+		}
+
+		ArrList<GitRule> m_rules;
+		string m_basePath;
+
+		public static GitIgnoreFile Create(string filename)
+		{
+			GitIgnoreFile retval = new GitIgnoreFile();
+
+			ArrList<GitRule> rules = new ArrList<GitRule>(32, 1000000);
+
+			var goodpath = System.IO.Path.GetDirectoryName(filename);
+			goodpath = System.IO.Path.GetFullPath(goodpath); // resolve relative or unc references
+			goodpath = goodpath.Replace('\\', '/');
+
+			using (var liner = new LinesReader(filename, 65536))
+			{
+				while (liner.ReadLine(out var text))
+				{
+					text = text.Trim();
+					if (text.Length <= 0 || text[0] == '#')
+						continue;
+
+					bool isNegation = false;
+					if (text[0] == '!')
+					{
+						isNegation = true;
+						text = text.Slice(1);
+					}
+
+					if (text.Length < 1)
+						continue;
+
+					ReadOnlySpan<char> filePart = default;
+					ReadOnlySpan<char> dirPart = default;
+					int idx = text.LastIndexOf('/');
+					if (idx == -1)
+					{
+						filePart = text;
+					}
+					else
+					{
+						filePart = text.Slice(idx + 1);
+						dirPart = text.Slice(0, idx);
+					}
+
+					var rule = new GitRule();
+					rule.IsNegate = isNegation;
+					MakeFileMatch(filePart, out rule.FileType, out rule.FilePattern, out rule.FileGlob);
+					MakeDirMatch(goodpath, dirPart, out rule.DirType, out rule.DirPattern, out rule.DirGlob);
+					rules.Add(rule);
+				}
+			}
+
+			retval.m_basePath = goodpath;
+			retval.m_rules = rules;
+			return retval;
+		}
+
+		private static void MakeFileMatch(ReadOnlySpan<char> filePart, [SuppressMessage("Style", "IDE0060:Remove unused parameter", Justification = "<Pending>")] out GitMatchType matchType, [SuppressMessage("Style", "IDE0060:Remove unused parameter", Justification = "<Pending>")] out string matchPattern, [SuppressMessage("Style", "IDE0060:Remove unused parameter", Justification = "<Pending>")] out Glob matchGlob)
+		{
+			matchType = GitMatchType.Any;
+			matchPattern = "";
+			matchGlob = null;
+
+			if (filePart.Length < 1 || filePart.SequenceEqual("*".AsSpan()) || filePart.SequenceEqual("**".AsSpan()))
+			{
+				// * works like ** as in any match, but if we have a directory that counts too
+				return;
+			}
+
+			if (filePart.IndexOfAny("*[?".AsSpan()) == -1)
+			{
+				matchType = GitMatchType.ExactMatch;
+				matchPattern = filePart.ToString();
+				return;
+			}
+
+			if (filePart.Length > 1)
+			{
+				if (filePart[0] == '*')
+				{
+					if (filePart.Slice(1).IndexOfAny("*[?".AsSpan()) == -1)
+					{
+						matchType = GitMatchType.MatchEnd;
+						matchPattern = filePart.Slice(1).ToString();
+						return;
+					}
+				}
+
+				var match = filePart.Slice(0, filePart.Length - 1);
+				if (filePart[filePart.Length - 1] == '*')
+				{
+					if (match.IndexOfAny("*[?".AsSpan()) == -1)
+					{
+						matchType = GitMatchType.MatchStart;
+						matchPattern = match.ToString();
+						return;
+					}
+				}
+			}
+
+			matchType = GitMatchType.Glob;
+			matchPattern = filePart.ToString();
+			matchGlob = Glob.Parse(matchPattern);
+		}
+
+		private static void MakeDirMatch(string basePath, ReadOnlySpan<char> dirPart, [SuppressMessage("Style", "IDE0060:Remove unused parameter", Justification = "<Pending>")] out GitMatchType matchType, [SuppressMessage("Style", "IDE0060:Remove unused parameter", Justification = "<Pending>")] out string matchPattern, [SuppressMessage("Style", "IDE0060:Remove unused parameter", Justification = "<Pending>")] out Glob matchGlob)
+		{
+			matchType = GitMatchType.Any;
+			matchPattern = "";
+			matchGlob = null;
+
+			if (dirPart.Length < 1 || dirPart.SequenceEqual("*".AsSpan()) || dirPart.SequenceEqual("**".AsSpan()))
+			{
+				// * works like ** as in any match, but if we have a directory that counts too
+				return;
+			}
+
+			if (dirPart.EndsWith("/**".AsSpan()))
+				dirPart = dirPart.Slice(0, dirPart.Length - 3);
+
+			if (dirPart.IndexOfAny("*[?".AsSpan()) == -1)
+			{
+				// chop down paths to minimum paths...
+				var fwordash = dirPart.IndexOf('/');
+				if (fwordash != dirPart.Length - 1 && fwordash != -1)
+				{
+					matchType = GitMatchType.MatchStart;
+					matchPattern = basePath + dirPart.ToString();
+					return;
+				}
+				else
+				{
+					matchType = GitMatchType.MatchAnywhere;
+					matchPattern = "/" + dirPart.ToString() + "/";
+					return;
+				}
+			}
+
+			matchType = GitMatchType.Glob;
+			matchPattern = dirPart.ToString();
+			matchGlob = Glob.Parse(matchPattern);
+		}
+	}
+}
