@@ -112,6 +112,67 @@ namespace DiffCore
 			return retval;
 		}
 
+		/// <summary>
+		/// True if the file at path is ignored by these rules; a later matching rule wins
+		/// </summary>
+		public bool IsMatch(string path)
+		{
+			var fullPath = System.IO.Path.GetFullPath(path).Replace('\\', '/');
+			if (!fullPath.StartsWith(m_basePath + "/", StringComparison.Ordinal))
+				return false;
+
+			// split the path relative to the .gitignore into folder part ("" or "a/b/") and name
+			var relativePath = fullPath.Substring(m_basePath.Length + 1);
+			int nameStart = relativePath.LastIndexOf('/') + 1;
+			var folder = relativePath.Substring(0, nameStart);
+			var name = relativePath.Substring(nameStart);
+
+			bool ignored = false;
+			for (int i = 0; i < m_rules.Count; i++)
+			{
+				var rule = m_rules[i];
+				if (IsRuleMatch(rule, folder, name))
+					ignored = !rule.IsNegate;
+			}
+			return ignored;
+		}
+
+		private bool IsRuleMatch(GitRule rule, string folder, string name)
+		{
+			// MatchStart holds the full base path; the others match within the relative folder
+			var dirText = rule.DirType == GitMatchType.MatchStart ? m_basePath + "/" + folder : "/" + folder;
+			if (!IsPatternMatch(rule.DirType, rule.DirPattern, rule.DirGlob, dirText))
+				return false;
+			if (IsPatternMatch(rule.FileType, rule.FilePattern, rule.FileGlob, name))
+				return true;
+
+			// a pattern without a slash also matches a folder name, and with it all inside
+			if (rule.DirType == GitMatchType.Any)
+				foreach (var folderName in folder.Split('/', StringSplitOptions.RemoveEmptyEntries))
+					if (IsPatternMatch(rule.FileType, rule.FilePattern, rule.FileGlob, folderName))
+						return true;
+			return false;
+		}
+
+		private static bool IsPatternMatch(GitMatchType matchType, string pattern, Glob glob, string text)
+		{
+			switch (matchType)
+			{
+				case GitMatchType.ExactMatch:
+					return text == pattern;
+				case GitMatchType.MatchStart:
+					return text.StartsWith(pattern, StringComparison.Ordinal);
+				case GitMatchType.MatchEnd:
+					return text.EndsWith(pattern, StringComparison.Ordinal);
+				case GitMatchType.MatchAnywhere:
+					return text.Contains(pattern, StringComparison.Ordinal);
+				case GitMatchType.Glob:
+					return glob.IsMatch(text);
+				default:
+					return true;
+			}
+		}
+
 		private static void MakeFileMatch(ReadOnlySpan<char> filePart, [SuppressMessage("Style", "IDE0060:Remove unused parameter", Justification = "<Pending>")] out GitMatchType matchType, [SuppressMessage("Style", "IDE0060:Remove unused parameter", Justification = "<Pending>")] out string matchPattern, [SuppressMessage("Style", "IDE0060:Remove unused parameter", Justification = "<Pending>")] out Glob matchGlob)
 		{
 			matchType = GitMatchType.Any;

@@ -100,7 +100,7 @@ namespace DiffCore
 			if (startTagType == TagType.Start)
 			{
 				// scale up slide distance when the lines being slid are indented (prefer movement at a lower indent level)
-				int indentPixels = DiffHelper.GetIndentationAmount(lines[startEditLine].AsSpan(), m_spacesPerTab);
+				float indentPixels = DiffHelper.GetIndentationAmount(lines[startEditLine].AsSpan(), m_spacesPerTab);
 				float startScore = 10 - (indentPixels * 0.05f);
 				totalScore += startScore;
 			}
@@ -136,7 +136,7 @@ namespace DiffCore
 			if (endTagType == TagType.End)
 			{
 				// scale up slide distance when the lines being slid are indented (prefer movement at a lower indent level)
-				int indentPixels = DiffHelper.GetIndentationAmount(lines[endEditLine].AsSpan(), m_spacesPerTab);
+				float indentPixels = DiffHelper.GetIndentationAmount(lines[endEditLine].AsSpan(), m_spacesPerTab);
 				float endScore = 10 - (indentPixels * 0.05f);
 				totalScore += endScore;
 			}

@@ -1,0 +1,11 @@
+using System;
+
+namespace DiffCore
+{
+	// one bit per FolderItemDifference: 1 << (int)difference
+	[Flags]
+	public enum FolderItemDifferenceFlags
+	{
+		None = 0
+	}
+}

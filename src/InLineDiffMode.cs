@@ -1,0 +1,8 @@
+namespace DiffCore
+{
+	public enum InLineDiffMode : byte
+	{
+		CharacterSmart,
+		CharacterFull
+	}
+}

@@ -1,0 +1,7 @@
+namespace DiffCore
+{
+	public enum LineDiffMode : byte
+	{
+		ForceIgnoreWhitespace
+	}
+}

@@ -1,0 +1,13 @@
+namespace DiffCore
+{
+	public enum SequenceEditType : byte
+	{
+		Processing,
+		Match,
+		OnlyInLeft,
+		OnlyInRight,
+		Changed,
+		Edited,
+		Locked
+	}
+}

@@ -1,0 +1,6 @@
+namespace DiffCore
+{
+	public abstract class TimingBase
+	{
+	}
+}
