@@ -133,9 +133,9 @@ namespace DiffCore
 						trailing.DiffType = SequenceEditType.Match;
 						trailing.DisplayType = SequenceEditType.Match;
 						trailing.LeftIndex = edit.LeftIndex + edit.LeftLength;
-						trailing.LeftLength = -bestSlideAmount * MathUtils.Min(edit.LeftLength, 1);
+						trailing.LeftLength = -bestSlideAmount;
 						trailing.RightIndex = edit.RightIndex + edit.RightLength;
-						trailing.RightLength = -bestSlideAmount * MathUtils.Min(edit.RightLength, 1);
+						trailing.RightLength = -bestSlideAmount;
 						edits.Add(trailing);
 					}
 					else

@@ -69,7 +69,7 @@ namespace DiffCore
 			if (leftSpan.StartsWith("//".AsSpan(), StringComparison.Ordinal))
 			{
 				leftSpan = WhitespaceReduce.Perform(leftSpan.Slice(2));
-				if (leftSpan == rightSpan)
+				if (leftSpan.SequenceEqual(rightSpan))
 				{
 					retval = 800 + (float)leftSpan.Length;
 					m_cache[hash] = retval;
@@ -79,7 +79,7 @@ namespace DiffCore
 			if (rightSpan.StartsWith("//".AsSpan(), StringComparison.Ordinal))
 			{
 				rightSpan = rightSpan.Slice(2).TrimStart();
-				if (leftSpan == rightSpan)
+				if (leftSpan.SequenceEqual(rightSpan))
 				{
 					retval = 800 + (float)leftSpan.Length;
 					m_cache[hash] = retval;
