@@ -34,10 +34,10 @@ namespace DiffCore
 			rightBasePath = System.IO.Path.GetFullPath(rightBasePath);
 
 			// ensure ends with slash
-			if (!leftBasePath.EndsWith("\\"))
-				leftBasePath += "\\";
-			if (!rightBasePath.EndsWith("\\"))
-				rightBasePath += "\\";
+			if (!leftBasePath.EndsWith(Path.DirectorySeparatorChar))
+				leftBasePath += Path.DirectorySeparatorChar;
+			if (!rightBasePath.EndsWith(Path.DirectorySeparatorChar))
+				rightBasePath += Path.DirectorySeparatorChar;
 
 			// save them
 			LeftBasePath = leftBasePath;
@@ -72,7 +72,7 @@ namespace DiffCore
 				while (true)
 				{
 					depth++;
-					int idx = fil.IndexOf('\\', a);
+					int idx = fil.IndexOf(Path.DirectorySeparatorChar, a);
 					var item = idx == -1 ? fil : fil.Substring(0, idx + 1);
 					a = idx + 1;
 
@@ -291,6 +291,10 @@ namespace DiffCore
 						break;
 				}
 			}
+
+			// the queue is empty, but workers may still compare their last files
+			foreach (var thread in m_threads)
+				thread.Join();
 		}
 
 		private void PerformProgressUpdate(Action<int,float> progress)

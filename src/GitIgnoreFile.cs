@@ -139,8 +139,12 @@ namespace DiffCore
 
 		private bool IsRuleMatch(GitRule rule, string folder, string name)
 		{
-			// MatchStart holds the full base path; the others match within the relative folder
-			var dirText = rule.DirType == GitMatchType.MatchStart ? m_basePath + "/" + folder : "/" + folder;
+			// MatchStart's pattern holds the full base path, MatchAnywhere's is "/dir/", a glob's is relative
+			var dirText = "/" + folder;
+			if (rule.DirType == GitMatchType.MatchStart)
+				dirText = m_basePath + dirText;
+			else if (rule.DirType == GitMatchType.Glob)
+				dirText = folder.TrimEnd('/');
 			if (!IsPatternMatch(rule.DirType, rule.DirPattern, rule.DirGlob, dirText))
 				return false;
 			if (IsPatternMatch(rule.FileType, rule.FilePattern, rule.FileGlob, name))
@@ -243,7 +247,7 @@ namespace DiffCore
 				if (fwordash != dirPart.Length - 1 && fwordash != -1)
 				{
 					matchType = GitMatchType.MatchStart;
-					matchPattern = basePath + dirPart.ToString();
+					matchPattern = basePath + "/" + dirPart.TrimStart('/').ToString() + "/";
 					return;
 				}
 				else

@@ -46,7 +46,7 @@ namespace DiffExample
 			{
 				if (!File.Exists(path))
 				{
-					Console.WriteLine("not found: " + path);
+					Console.WriteLine("not a file: " + path);
 					return 1;
 				}
 			}
