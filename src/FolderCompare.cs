@@ -282,17 +282,7 @@ namespace DiffCore
 			if(waitForCompletion==false)
 				return;
 
-			for(;;)
-			{
-				Thread.Sleep(0);
-				lock (m_filesToProcess)
-				{
-					if (m_filesToProcess.Count <= 0)
-						break;
-				}
-			}
-
-			// the queue is empty, but workers may still compare their last files
+			// workers leave once the queue is empty, after their last file
 			foreach (var thread in m_threads)
 				thread.Join();
 		}

@@ -127,32 +127,31 @@ namespace DiffCore
 			var folder = relativePath.Substring(0, nameStart);
 			var name = relativePath.Substring(nameStart);
 
+			// the folder part as each dir match type holds it: MatchStart the full base path, MatchAnywhere "/dir/", a glob relative
+			var fullFolder = fullPath.Substring(0, fullPath.Length - name.Length);
+			var rootedFolder = "/" + folder;
+			var globFolder = folder.TrimEnd('/');
+			var folderNames = folder.Split('/', StringSplitOptions.RemoveEmptyEntries);
+
 			bool ignored = false;
 			for (int i = 0; i < m_rules.Count; i++)
 			{
 				var rule = m_rules[i];
-				if (IsRuleMatch(rule, folder, name))
+				var dirText = rule.DirType == GitMatchType.MatchStart ? fullFolder : (rule.DirType == GitMatchType.Glob ? globFolder : rootedFolder);
+				if (IsPatternMatch(rule.DirType, rule.DirPattern, rule.DirGlob, dirText) && IsFileMatch(rule, name, folderNames))
 					ignored = !rule.IsNegate;
 			}
 			return ignored;
 		}
 
-		private bool IsRuleMatch(GitRule rule, string folder, string name)
+		private static bool IsFileMatch(GitRule rule, string name, string[] folderNames)
 		{
-			// MatchStart's pattern holds the full base path, MatchAnywhere's is "/dir/", a glob's is relative
-			var dirText = "/" + folder;
-			if (rule.DirType == GitMatchType.MatchStart)
-				dirText = m_basePath + dirText;
-			else if (rule.DirType == GitMatchType.Glob)
-				dirText = folder.TrimEnd('/');
-			if (!IsPatternMatch(rule.DirType, rule.DirPattern, rule.DirGlob, dirText))
-				return false;
 			if (IsPatternMatch(rule.FileType, rule.FilePattern, rule.FileGlob, name))
 				return true;
 
 			// a pattern without a slash also matches a folder name, and with it all inside
 			if (rule.DirType == GitMatchType.Any)
-				foreach (var folderName in folder.Split('/', StringSplitOptions.RemoveEmptyEntries))
+				foreach (var folderName in folderNames)
 					if (IsPatternMatch(rule.FileType, rule.FilePattern, rule.FileGlob, folderName))
 						return true;
 			return false;
