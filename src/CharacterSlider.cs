@@ -78,7 +78,7 @@ namespace DiffCore
 					continue;
 
 				bool disallowSlideLeft = maxSlideLeft < 0 && maxSlideLeft == -edits[editIndex - 1].LeftLength && (editIndex != 1);
-				bool disallowSlideRight = maxSlideRight > 0 && maxSlideRight == edits[editIndex + 1].LeftLength && (edits.Count != editIndex + 1);
+				bool disallowSlideRight = maxSlideRight > 0 && maxSlideRight == edits[editIndex + 1].LeftLength && (edits.Count != editIndex + 2);
 
 				bool slideLeft;
 				bool slideRight;
@@ -317,7 +317,7 @@ namespace DiffCore
 		{
 			slideLeft = slideRight = false;
 
-			if (editIndex - 2 > 0)
+			if (editIndex - 2 >= 0)
 			{
 				var pre = edits[editIndex - 2];
 				slideLeft = (pre.DiffType == edit.DiffType || pre.DiffType == SequenceEditType.Changed);

@@ -505,7 +505,11 @@ namespace DiffCore {
 				s_encodingsDictionariesLock.ExitReadLock();
 			}
 
-			return Encoding.GetEncoding(str);
+			try {
+				return Encoding.GetEncoding(str);
+			} catch (ArgumentException) {
+				return null; // a name the runtime doesn't know
+			}
 		}
 	}
 }

@@ -45,6 +45,7 @@ namespace DiffCore
 		struct GitRule
 		{
 			public bool IsNegate;
+			public bool IsRooted;
 
 			public GitMatchType DirType;
 			public string DirPattern;
@@ -101,6 +102,7 @@ namespace DiffCore
 
 					var rule = new GitRule();
 					rule.IsNegate = isNegation;
+					rule.IsRooted = idx == 0; // "/name": only the entry at the .gitignore's folder, the empty folder part is no any-folder rule
 					MakeFileMatch(filePart, out rule.FileType, out rule.FilePattern, out rule.FileGlob);
 					MakeDirMatch(goodpath, dirPart, out rule.DirType, out rule.DirPattern, out rule.DirGlob);
 					rules.Add(rule);
@@ -146,6 +148,9 @@ namespace DiffCore
 
 		private static bool IsFileMatch(GitRule rule, string name, string[] folderNames)
 		{
+			if (rule.IsRooted)
+				return IsPatternMatch(rule.FileType, rule.FilePattern, rule.FileGlob, folderNames.Length == 0 ? name : folderNames[0]);
+
 			if (IsPatternMatch(rule.FileType, rule.FilePattern, rule.FileGlob, name))
 				return true;
 

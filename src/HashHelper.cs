@@ -30,8 +30,8 @@ namespace DiffCore
             uint fsec = ((uint)one) * 0x5bd1e995;
             fsec ^= second;
             fsec ^= fsec >> 13;
-            first *= 0x5bd1e995;
-            fsec ^= first >> 15;
+            fsec *= 0x5bd1e995;
+            fsec ^= fsec >> 15;
 
             return ((ulong)first) | (((ulong)fsec) << 32);
         }

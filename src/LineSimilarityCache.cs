@@ -30,6 +30,7 @@ namespace DiffCore
 		public bool TryGetSimilarityFast(uint leftHash, uint rightHash, out float similarity)
 		{
 			ulong hash = leftHash < rightHash ? (ulong)leftHash | ((ulong)rightHash << 32) : (ulong)rightHash | ((ulong)leftHash << 32);
+			m_requests++;
 			return m_cache.TryGetValue(hash, out similarity);
 		}
 
@@ -40,6 +41,7 @@ namespace DiffCore
 
 		public float GetSimilaritySlow(string leftStr, string rightStr, uint leftHash, uint rightHash)
 		{
+			m_misses++;
 			if (string.IsNullOrWhiteSpace(leftStr))
 				return CompareToEmptyLine(rightStr);
 			if (string.IsNullOrWhiteSpace(rightStr))
@@ -68,7 +70,7 @@ namespace DiffCore
 
 			if (leftSpan.StartsWith("//".AsSpan(), StringComparison.Ordinal))
 			{
-				leftSpan = WhitespaceReduce.Perform(leftSpan.Slice(2));
+				leftSpan = leftSpan.Slice(2).TrimStart();
 				if (leftSpan.SequenceEqual(rightSpan))
 				{
 					retval = 800 + (float)leftSpan.Length;
@@ -111,7 +113,7 @@ namespace DiffCore
 				var aligned = fastAligned[i];
 
 				bool isLastEntry = (i == fastAligned.Count - 1);
-				bool isFirstOrLastIndex = (i < swapRange) || isLastEntry;
+				bool isFirstOrLastIndex = (i < swapRange) || (i >= fastAligned.Count - swapRange);
 
 				float multiplier = isFirstOrLastIndex ? 1.25f : 1f;
 				multiplier *= isDealingWithClearParametreSwap && ((i == 0) || isLastEntry) ? 1.65f : 1f;
@@ -196,7 +198,7 @@ namespace DiffCore
 
 			xMaxCountTotalWithoutChanges += cleanLengthChanges;
 
-			float xSumAverageMaximumScore = MathUtils.Min(leftSpan.Length, rightSpan.Length);
+			float xSumAverageMaximumScore = MathUtils.Max(MathUtils.Min(leftSpan.Length, rightSpan.Length), 1); // a "//" only line leaves an empty span
 
 			float avgScore = (xMaxCountTotalWithoutChanges * 5 + xSumAverageMaximumScore * 2) / (xSumAverageMaximumScore * 4);
 

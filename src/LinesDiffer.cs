@@ -271,7 +271,7 @@ namespace DiffCore
 		private int FixSplitEdits(List<LineEdit> edits)
 		{
 			int changed = 0;
-			for (int i = 0; i < edits.Count - 3; ++i)
+			for (int i = 0; i < edits.Count - 2; ++i)
 			{
 				var a = edits[i];
 				var b = edits[i + 1];

@@ -127,7 +127,7 @@ namespace DiffCore
 			}
 
 			// check the end of the moving part
-			int endEditLine = startIndex + editLength - 1;
+			int endEditLine = startEditLine + editLength - 1;
 			// skip a trailing blank line
 			if (editLength > 1 && string.IsNullOrWhiteSpace(lines[endEditLine]))
 				endEditLine--;
@@ -206,7 +206,7 @@ namespace DiffCore
 				if (previousEdit.DiffType == nextEdit.DiffType)
 				{
 					// only apply the bonus if we line up with one of the matches
-					if ((slideAmount > 0 && slideAmount == nextEdit.LeftLength) || (slideAmount < 0 && slideAmount == previousEdit.LeftLength))
+					if ((slideAmount > 0 && slideAmount == nextEdit.LeftLength) || (slideAmount < 0 && slideAmount == -previousEdit.LeftLength))
 						totalScore += 5.0f;
 				}
 			}

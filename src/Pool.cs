@@ -9,7 +9,7 @@ namespace DiffCore
 		public static Pool<T> Instance = new Pool<T>();
 
 		[ThreadStatic]
-		ArrList<T> m_perThreadPool;
+		static ArrList<T> m_perThreadPool;
 
 		public T Acquire()
 		{

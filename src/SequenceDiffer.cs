@@ -615,8 +615,10 @@ namespace DiffCore
             if (one.RightIndex > two.RightIndex)
                 return 1;
 
-            if (one.DiffType == SequenceEditType.Locked)
+            if (one.DiffType == SequenceEditType.Locked && two.DiffType != SequenceEditType.Locked)
                 return -1;
+            if (two.DiffType == SequenceEditType.Locked && one.DiffType != SequenceEditType.Locked)
+                return 1;
             return 0;
         }
 
@@ -838,7 +840,7 @@ namespace DiffCore
 
             // Protection for huge inputs
             // If you double the sizes of the inputs then the algorithm takes 4x as long
-            if (leftLength * rightLength > m_lcsMaxComparisons)
+            if ((long)leftLength * rightLength > m_lcsMaxComparisons)
             {
                 // Don't be too evil about smaller edits...
                 if (leftLength < rightLength)

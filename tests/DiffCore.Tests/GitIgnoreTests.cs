@@ -49,12 +49,16 @@ namespace DiffCore.Tests
 		{
 			using (var folder = new TestFolder())
 			{
-				var ignore = GitIgnoreFile.Create(folder.Write(".gitignore", "/docs/api/*.md\n/out/\n"));
+				var ignore = GitIgnoreFile.Create(folder.Write(".gitignore", "/docs/api/*.md\n/out/\n/foo\n"));
 				AssertMatches(folder, ignore, "docs/api/index.md", true);
 				AssertMatches(folder, ignore, "sub/docs/api/index.md", false);
 				AssertMatches(folder, ignore, "docs/apis/index.md", false);
 				AssertMatches(folder, ignore, "out/a.txt", true);
 				AssertMatches(folder, ignore, "src/out/a.txt", false);
+				AssertMatches(folder, ignore, "foo", true);
+				AssertMatches(folder, ignore, "foo/a.txt", true);
+				AssertMatches(folder, ignore, "sub/foo", false);
+				AssertMatches(folder, ignore, "sub/foo/a.txt", false);
 			}
 		}
 

@@ -78,6 +78,14 @@ namespace DiffCore.Tests
 			var pool = new Pool<LineEdit>();
 			var first = pool.Acquire();
 			pool.Release(first);
+
+			// another thread has its own instances
+			LineEdit other = null;
+			var thread = new System.Threading.Thread(() => other = pool.Acquire());
+			thread.Start();
+			thread.Join();
+			Assert.NotSame(first, other);
+
 			Assert.Same(first, pool.Acquire());
 			Assert.NotSame(first, pool.Acquire());
 		}

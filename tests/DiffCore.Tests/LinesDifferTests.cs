@@ -84,6 +84,11 @@ namespace DiffCore.Tests
 				"[Match Left 5-6 Right 6-7] [Changed Left 7-7 Right 8-8] [Match Left 8-8 Right 9-9] [OnlyInRight Left 9 Right 10-10] " +
 				"[Match Left 9-12 Right 11-14] [OnlyInLeft Left 13-13 Right 15] [Match Left 14-14 Right 15-15]",
 				AssertCovers(edits, s_left, s_right));
+
+			// an inserted block slides to end on its closing brace
+			var left = new[] { "class A", "{", "	void F()", "	{", "		Call();", "	}", "}" };
+			var right = new[] { "class A", "{", "	void F()", "	{", "		Call();", "	}", "", "	void G()", "	{", "		Call();", "	}", "}" };
+			Assert.Equal("[Match Left 0-5 Right 0-5] [OnlyInRight Left 6 Right 6-10] [Match Left 6-6 Right 11-11]", AssertCovers(Diff(left, right), left, right));
 		}
 
 		[Fact]
@@ -93,6 +98,17 @@ namespace DiffCore.Tests
 			Assert.Equal("[OnlyInRight Left 0 Right 0-1]", AssertCovers(Diff(new string[0], lines), new string[0], lines));
 			Assert.Equal("[OnlyInLeft Left 0-1 Right 0]", AssertCovers(Diff(lines, new string[0]), lines, new string[0]));
 			Assert.Empty(Diff(new string[0], new string[0]));
+		}
+
+		[Fact]
+		public void HugeUnrelatedBlocksFinishAsOneDeleteAndInsert()
+		{
+			// 47000 * 47000 lines is past int.MaxValue comparisons
+			var left = Enumerable.Range(0, 47000).Select(i => "left line " + i).ToArray();
+			var right = Enumerable.Range(0, 47000).Select(i => i + " other text").ToArray();
+			var diff = System.Threading.Tasks.Task.Run(() => Diff(left, right));
+			Assert.True(diff.Wait(60000), "the diff did not finish");
+			Assert.Equal("[OnlyInLeft Left 0-46999 Right 0] [OnlyInRight Left 47000 Right 0-46999]", AssertCovers(diff.Result, left, right));
 		}
 
 		[Fact]

@@ -50,6 +50,8 @@ namespace DiffCore.Tests
 			var cache = new LineSimilarityCache();
 			Assert.Equal(0.75f, Similarity(cache, "", "  // "));
 			Assert.Equal(0.01f, Similarity(cache, "   ", "x"));
+			Assert.True(float.IsFinite(Similarity(cache, "//", "x = 1;")));
+			Assert.True(float.IsFinite(Similarity(cache, "x = 1;", "//")));
 			var huge = new string('a', 1500) + "b";
 			Assert.Equal(0.0f, Similarity(cache, huge, new string('a', 1500) + "c"));
 		}
