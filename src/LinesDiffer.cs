@@ -475,7 +475,7 @@ namespace DiffCore
 
 				// weigh exact matches higher
 				if (m_noWhiteSpaceLeftHashes[i] != 0u && m_exactLeftHashes[i] == m_exactRightHashes[rightIndex + (i - leftIndex)])
-					weight += 0.02f;
+					weight += MagicNumbers.kExactMatchLCSBonus;
 			}
 
 			// maigc numbers, strict order of long lines
@@ -488,7 +488,7 @@ namespace DiffCore
 			if(m_linesLCSDistanceHintEnabled)
 			{
 				// we want to minimize distance between the "absolute" patch distance, but don't want it to be a dominant factor
-				weight -= MathUtils.Min(0.49f, MathUtils.Abs(leftRelativeIndex - rightRelativeIndex) * (1.0f / 200.0f));
+				weight -= MathUtils.Min(0.49f, MathUtils.Abs(leftRelativeIndex - rightRelativeIndex) * MagicNumbers.kRelativeDistancePenaltyPerLine);
 				
 				// also measure percent distance from start
 				float leftPercentIndex = (float)leftIndex / (float)(leftMaxIndex);
@@ -519,7 +519,7 @@ namespace DiffCore
 			LineEdit i1 = edits[editIndex];
 			LineEdit i2 = edits[editIndex + 1];
 			if (MathUtils.Max(MathUtils.Max(i1.LeftLength, i1.RightLength), MathUtils.Max(i2.LeftLength, i2.RightLength)) > 1)
-				return 0.34f;
+				return MagicNumbers.kMergeLinesLCSThreshold;
 
 			// add a rule for if merging two edits where the common edit is only a single line then the merge quadruple has a lower threshold
 
@@ -544,7 +544,7 @@ namespace DiffCore
 			{
 				case 0:
 				case 1:
-					return 0.34f;
+					return MagicNumbers.kMergeLinesLCSThreshold;
 				case 2:
 					return -0.83f;
 				case 3:
@@ -757,7 +757,7 @@ namespace DiffCore
 
                 int offset;
                 int[] curLookups;
-                if (bestLength >= 4 && idxLeft + 4 < idxEnd)
+                if (bestLength >= MagicNumbers.kLCSMinLinesPerStarts && idxLeft + 4 < idxEnd)
                 {
                     uint lookupHash = HashHelper.HashFour32(leftHash, leftArr[idxLeft+1], leftArr[idxLeft + 2], leftArr[idxLeft+3]);
                     
@@ -788,7 +788,7 @@ namespace DiffCore
 					if (idxRight > localMaxIdxRight)
 						break;
 
-				    if (bestLength > 3 && idxLeft + bestLength < idxEnd && idxRight + bestLength < rightIdxEnd)
+				    if (bestLength >= MagicNumbers.kMinHashSumTestCount && idxLeft + bestLength < idxEnd && idxRight + bestLength < rightIdxEnd)
 				    {
 				        uint leftSum = m_leftSums[idxLeft + bestLength] - m_leftSums[idxLeft];
 				        uint rightSum = m_rightSums[idxRight + bestLength] - m_rightSums[idxRight];

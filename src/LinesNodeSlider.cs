@@ -169,7 +169,7 @@ namespace DiffCore
 				// subtract the non-slide from the slide, if numMatchingLines increases by positive amount
 				int deltaMatching = numMatchingLines - m_noSlideMatchingLines;
 				int deltaNonMatching = numNonMatchingLines - m_noSlideNonMatchingLines;
-				similarLines = ((float)(deltaMatching - deltaNonMatching) * 0.5f);
+				similarLines = (deltaMatching - deltaNonMatching) * MagicNumbers.kNodeSlidingEqualityBonus;
 				totalScore += similarLines;
 			}
 

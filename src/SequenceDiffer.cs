@@ -134,7 +134,7 @@ namespace DiffCore
 
         protected virtual float GetMergeThreshold(List<ST> edits, int editIndex)
         {
-            return 0.34f;
+            return MagicNumbers.kMergeLinesLCSThreshold;
         }
 
         [Conditional("DEBUG")]
@@ -423,7 +423,7 @@ namespace DiffCore
                             edit1 = tempEdit;
                         }
 
-                        float threshold = fixedMergeThreshold ? 0.34f : GetMergeThreshold(edits, i0 - 1);
+                        float threshold = fixedMergeThreshold ? MagicNumbers.kMergeLinesLCSThreshold : GetMergeThreshold(edits, i0 - 1);
                         IList<ST> replacementEdits = MergeChange(timing, progress, similarDifferRules, edit0, edit1, threshold);
 
                         // Bubble out results
