@@ -384,28 +384,28 @@ namespace DiffCore {
 
 			// This method checks if we have a certain amount of null values (x00) in the even positions only, or in the odd positions only.
 
-			int oddZero_even = 0;
-			int oddZero_odd = 0;
+			int evenZeroCount = 0;
+			int oddZeroCount = 0;
 			for (int i = 0; i < dataLength; i += 2) {
 				if (data[i] == 0x00) {
-					++oddZero_even;
+					++evenZeroCount;
 				}
 			}
 			for (int i = 1; i < dataLength; i += 2) {
 				if (data[i] == 0x00) {
-					++oddZero_odd;
+					++oddZeroCount;
 				}
 			}
 
-			double halfAsn64 = (double)oddZero_even * 2 / dataLength;
-			double halfAso64 = (double)oddZero_odd * 2 / dataLength;
+			double evenZeroRatio = (double)evenZeroCount * 2 / dataLength;
+			double oddZeroRatio = (double)oddZeroCount * 2 / dataLength;
 
 			// If one set had < 10% zeroes and the other had > 70% zeroes, then the code assumes the formatting is UTF-16 for ASCII data (typical).
-			if (halfAsn64 < 0.1 && halfAso64 > 0.7) {
+			if (evenZeroRatio < 0.1 && oddZeroRatio > 0.7) {
 				return Encoding.Unicode; // UTF-16LE/BE-like data
 			}
 
-			if (halfAso64 < 0.1 && halfAsn64 > 0.7) {
+			if (oddZeroRatio < 0.1 && evenZeroRatio > 0.7) {
 				return Encoding.BigEndianUnicode; // UTF-16LE/BE-like data
 			}
 

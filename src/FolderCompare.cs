@@ -48,20 +48,20 @@ namespace DiffCore
 				return;
 
 			// create hashset
-			var hashset = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+			var relativePaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
 			var leftfiles = FolderUtils.GetAllFiles(leftBasePath);
-			var dummySet = new HashSet<string>(leftfiles, StringComparer.OrdinalIgnoreCase);
+			var leftFileSet = new HashSet<string>(leftfiles, StringComparer.OrdinalIgnoreCase);
 			foreach (var fil in leftfiles)
-				hashset.Add(fil.Substring(leftBasePath.Length));
+				relativePaths.Add(fil.Substring(leftBasePath.Length));
 
 			var rightfiles = FolderUtils.GetAllFiles(rightBasePath);
-			HashSet<string> dummySet2 = new HashSet<string>(rightfiles, StringComparer.OrdinalIgnoreCase);
+			HashSet<string> rightFileSet = new HashSet<string>(rightfiles, StringComparer.OrdinalIgnoreCase);
 			foreach (var fil in rightfiles)
-				hashset.Add(fil.Substring(rightBasePath.Length));
+				relativePaths.Add(fil.Substring(rightBasePath.Length));
 
 			m_preProcessedCount = 0;
-			foreach (var fil in hashset)
+			foreach (var fil in relativePaths)
 			{
 				int depth = -1;
 
@@ -118,11 +118,11 @@ namespace DiffCore
 						FileInfo linfo = null;
 						FileInfo rinfo = null;
 
-						bool leftExists = dummySet.Contains(leftFile);
+						bool leftExists = leftFileSet.Contains(leftFile);
 						if (leftExists)
 							linfo = new FileInfo(leftFile);
 
-						bool rightExists = dummySet2.Contains(rightFile);
+						bool rightExists = rightFileSet.Contains(rightFile);
 						if (rightExists)
 							rinfo = new FileInfo(rightFile);
 
@@ -304,8 +304,8 @@ namespace DiffCore
 			Action<int, float> progress = (progressAction as Action<int, float>);
 
 			// make read buffers
-			var iA = new byte[1024 * 1024];
-			var iB = new byte[1024 * 1024];
+			var bufferA = new byte[1024 * 1024];
+			var bufferB = new byte[1024 * 1024];
 
 			for (;;)
 			{
@@ -339,7 +339,7 @@ namespace DiffCore
 						// need to do binary compare
 						try
 						{
-							if (BinaryCompare.FilesEqual(leftFile, rightFile, iA, iB))
+							if (BinaryCompare.FilesEqual(leftFile, rightFile, bufferA, bufferB))
 								item.Difference = FolderItemDifference.Identical;
 							else
 								item.Difference = FolderItemDifference.BinaryDifferent;

@@ -65,9 +65,9 @@ namespace DiffCore
 
 			ArrList<GitRule> rules = new ArrList<GitRule>(32, 1000000);
 
-			var goodpath = System.IO.Path.GetDirectoryName(filename);
-			goodpath = System.IO.Path.GetFullPath(goodpath); // resolve relative or unc references
-			goodpath = goodpath.Replace('\\', '/');
+			var basePath = System.IO.Path.GetDirectoryName(filename);
+			basePath = System.IO.Path.GetFullPath(basePath); // resolve relative or unc references
+			basePath = basePath.Replace('\\', '/');
 
 			using (var liner = new LinesReader(filename, 65536))
 			{
@@ -104,12 +104,12 @@ namespace DiffCore
 					rule.IsNegate = isNegation;
 					rule.IsRooted = idx == 0; // "/name": only the entry at the .gitignore's folder, the empty folder part is no any-folder rule
 					MakeFileMatch(filePart, out rule.FileType, out rule.FilePattern, out rule.FileGlob);
-					MakeDirMatch(goodpath, dirPart, out rule.DirType, out rule.DirPattern, out rule.DirGlob);
+					MakeDirMatch(basePath, dirPart, out rule.DirType, out rule.DirPattern, out rule.DirGlob);
 					rules.Add(rule);
 				}
 			}
 
-			retval.m_basePath = goodpath;
+			retval.m_basePath = basePath;
 			retval.m_rules = rules;
 			return retval;
 		}
@@ -247,8 +247,8 @@ namespace DiffCore
 			if (dirPart.IndexOfAny("*[?".AsSpan()) == -1)
 			{
 				// chop down paths to minimum paths...
-				var fwordash = dirPart.IndexOf('/');
-				if (fwordash != dirPart.Length - 1 && fwordash != -1)
+				var firstSlash = dirPart.IndexOf('/');
+				if (firstSlash != dirPart.Length - 1 && firstSlash != -1)
 				{
 					matchType = GitMatchType.MatchStart;
 					matchPattern = basePath + "/" + dirPart.TrimStart('/').ToString() + "/";

@@ -151,19 +151,19 @@ namespace DiffCore
                 char t = str[i];
                 var b = char.IsWhiteSpace(t) ? 1 : (delimiters.IndexOf(t) == -1 ? 2 : 0);
 
-                var helpfulThing = ((state | b << 2) * 2);
+                var transitionShift = ((state | b << 2) * 2);
                 state = b;
 
-                if (((0b10_10_11_00_01_00_01_00_11_10_11) >> helpfulThing & 1) != 0)
+                if (((0b10_10_11_00_01_00_01_00_11_10_11) >> transitionShift & 1) != 0)
                     hasher.Add((ushort)' ');
-                if (((0b10_10_11_00_01_00_01_00_11_10_11) >> helpfulThing+1 & 1) != 0)
+                if (((0b10_10_11_00_01_00_01_00_11_10_11) >> transitionShift+1 & 1) != 0)
                     hasher.Add((ushort)t);
             }
 
-            var ofHash = hasher.Finalize32();
+            var normalizedHash = hasher.Finalize32();
             if (mustStartAt == doneCalcHashAt || calcLinesDiffHash== false)
             {
-                linesDiffHash = ofHash;
+                linesDiffHash = normalizedHash;
             }
             else
             {
@@ -175,19 +175,19 @@ namespace DiffCore
                     char t = str[i];
                     var b = char.IsWhiteSpace(t) ? 1 : (delimiters.IndexOf(t) == -1 ? 2 : 0);
 
-                    var helpfulThing = ((state | b << 2) * 2);
+                    var transitionShift = ((state | b << 2) * 2);
                     state = b;
 
-                    if (((0b10_10_11_00_01_00_01_00_11_10_11) >> helpfulThing & 1) != 0)
+                    if (((0b10_10_11_00_01_00_01_00_11_10_11) >> transitionShift & 1) != 0)
                         hasher.Add((ushort)' ');
-                    if (((0b10_10_11_00_01_00_01_00_11_10_11) >> helpfulThing + 1 & 1) != 0)
+                    if (((0b10_10_11_00_01_00_01_00_11_10_11) >> transitionShift + 1 & 1) != 0)
                         hasher.Add((ushort)t);
                 }
 
                 linesDiffHash = hasher.Finalize32();
             }
 
-            return ofHash;
+            return normalizedHash;
         }
     }
 }

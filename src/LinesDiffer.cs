@@ -165,7 +165,7 @@ namespace DiffCore
 
 		private int FindExactMatchesInChanged(List<LineEdit> edits)
 		{
-			bool m_ignore = m_rules.IgnoreWhitespaceLengthChanges;
+			bool ignoreWhitespaceLengthChanges = m_rules.IgnoreWhitespaceLengthChanges;
 
 			int changed = 0;
 			for (int i = 0; i < edits.Count; ++i)
@@ -180,7 +180,7 @@ namespace DiffCore
 				for(int j=0;j< min; ++j)
 				{
 					bool areEqual = false;
-					if (m_ignore) // needs to be "almost" exact
+					if (ignoreWhitespaceLengthChanges) // needs to be "almost" exact
 						areEqual = IsLeftRightSimilar(edit.LeftIndex + j, edit.RightIndex + j) >= 1.0f;
 					else
 						areEqual = IsLeftRightExactlyEqual(edit.LeftIndex + j, edit.RightIndex + j);

@@ -48,15 +48,15 @@ namespace DiffCore
                 {
                     if (m_free > 0)
                     {
-                        int maxMask = 0;
+                        int lowestFreeSlot = 0;
                         ulong leastSignificant = m_free;
                         while ((leastSignificant & 1) == 0)
                         {
                             leastSignificant >>= 1;
-                            maxMask++;
+                            lowestFreeSlot++;
                         }
-                        m_free &= ~(1ul << maxMask);
-                        slot = maxMask;
+                        m_free &= ~(1ul << lowestFreeSlot);
+                        slot = lowestFreeSlot;
 
                         break;
                     }
