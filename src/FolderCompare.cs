@@ -294,7 +294,7 @@ namespace DiffCore
 				// new up the progress
 				var count = m_filesToProcess.Count;
 				var done = m_totalProcessCount - count;
-				var perc = m_totalProcessCount == 0 ? 0f : (float)done / (float)m_totalProcessCount;
+				var perc = m_totalProcessCount == 0 ? 0f : (float)done / m_totalProcessCount;
 				progress(m_preProcessedCount + done, perc);
 			}
 		}
@@ -392,9 +392,6 @@ namespace DiffCore
 									ReadOnlySpan<char> lArr = lline.AsSpan();
 									ReadOnlySpan<char> rArr = rline.AsSpan();
 
-									uint thelinesdiffhashL;
-									uint thelinesdiffhashR;
-
 									// immediate match?
 									if (difference == FolderItemDifference.Identical && lline.Length == rline.Length)
 									{
@@ -411,8 +408,8 @@ namespace DiffCore
 									}
 
 									// this is a bit hairy to make it run faster
-									var lnormhash = HashHelper.HashIgnoreWhitespace(in lArr, true, m_rules.Delimiters, false, out thelinesdiffhashL);
-									var rnormhash = HashHelper.HashIgnoreWhitespace(in rArr, true, m_rules.Delimiters, false, out thelinesdiffhashR);
+									var lnormhash = HashHelper.HashIgnoreWhitespace(in lArr, true, m_rules.Delimiters, false, out _);
+									var rnormhash = HashHelper.HashIgnoreWhitespace(in rArr, true, m_rules.Delimiters, false, out _);
 
 									// compare the whitespace normalized hashes
 									if (lnormhash != rnormhash)

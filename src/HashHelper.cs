@@ -131,9 +131,8 @@ namespace DiffCore
                 // quite rare, dont optimize with PoolExact
                 Hasher h = Hasher.Create();
                 h.Add(str);
-                var sdf = h.Finalize32();
-                linesDiffHash = sdf;
-                return sdf;
+                linesDiffHash = h.Finalize32();
+                return linesDiffHash;
             }
 
             int doneCalcHashAt = mustStartAt;

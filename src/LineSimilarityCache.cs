@@ -138,19 +138,19 @@ namespace DiffCore
 				{
 				case SequenceEditType.Match:
 					{
-						cleanLengthChanges += (float)aligned.LeftLength * multiplier;
+						cleanLengthChanges += aligned.LeftLength * multiplier;
 						break;
 					}
 
 				case SequenceEditType.OnlyInLeft:
 					{
-						nonCleanLengthChanges += (float)aligned.LeftLength * whitespaceMultiplier;
+						nonCleanLengthChanges += aligned.LeftLength * whitespaceMultiplier;
 						break;
 					}
 
 				case SequenceEditType.OnlyInRight:
 					{
-						nonCleanLengthChanges += (float)aligned.RightLength * whitespaceMultiplier;
+						nonCleanLengthChanges += aligned.RightLength * whitespaceMultiplier;
 						break;
 					}
 
@@ -171,8 +171,8 @@ namespace DiffCore
 						if (isAllNumbers)
 							cleanScale *= 0.5f;
 
-						nonCleanLengthChanges += (float)aligned.LeftLength * multiplier * cleanScale;
-						nonCleanLengthChanges += (float)aligned.RightLength * multiplier * cleanScale;
+						nonCleanLengthChanges += aligned.LeftLength * multiplier * cleanScale;
+						nonCleanLengthChanges += aligned.RightLength * multiplier * cleanScale;
 
 						break;
 					}

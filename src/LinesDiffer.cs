@@ -491,8 +491,8 @@ namespace DiffCore
 				weight -= MathUtils.Min(0.49f, MathUtils.Abs(leftRelativeIndex - rightRelativeIndex) * MagicNumbers.kRelativeDistancePenaltyPerLine);
 				
 				// also measure percent distance from start
-				float leftPercentIndex = (float)leftIndex / (float)(leftMaxIndex);
-				float rightPercentIndex = (float)rightIndex / (float)(rightMaxIndex);
+				float leftPercentIndex = (float)leftIndex / leftMaxIndex;
+				float rightPercentIndex = (float)rightIndex / rightMaxIndex;
 
 				weight -= MathUtils.Min(0.49f, MathUtils.Abs(leftPercentIndex - rightPercentIndex) * MagicNumbers.kMaxPercentageDistancePenalty);
 			}

@@ -259,8 +259,8 @@ namespace DiffCore
 			nonMatchingLines = 0;
 
 			// offset where the match may appear to be an "open space"
-			int leftOffset = Lidgren.Core.MathUtils.Max(edit.LeftLength - edit.RightLength, 0);
-			int rightOffset = Lidgren.Core.MathUtils.Max(edit.RightLength - edit.LeftLength, 0);
+			int leftOffset = MathUtils.Max(edit.LeftLength - edit.RightLength, 0);
+			int rightOffset = MathUtils.Max(edit.RightLength - edit.LeftLength, 0);
 
 			int numToCheck = edit.LeftLength + pushEnd;
 			int remLeftLines = leftLines.Count - (edit.LeftIndex + leftOffset + numToCheck - 1);

@@ -83,7 +83,7 @@ namespace DiffCore
                 {
                     if (useProgress)
                     {
-                        progress.SetProgress((int)((1.0f - (float)remaining / (float)initial) * 100), "Performing diff...");
+                        progress.SetProgress((int)((1.0f - (float)remaining / initial) * 100), "Performing diff...");
                         if (progress.IsCancelled)
                             return edits;
                     }
@@ -546,7 +546,7 @@ namespace DiffCore
 
             if (progress != null)
             {
-                progress.SetProgress((int)(((float)m_finishedAmount / (float)maxWork) * 100), "Performing diff...");
+                progress.SetProgress((int)(((float)m_finishedAmount / maxWork) * 100), "Performing diff...");
                 if (progress.IsCancelled)
                     return initialEdits;
             }
@@ -591,7 +591,7 @@ namespace DiffCore
                             double now = TimeService.Wall;
                             if (now > lastTime)
                             {
-                                progress.SetProgress((int)(((float)m_finishedAmount / (float)maxWork) * 100), "Performing diff...");
+                                progress.SetProgress((int)(((float)m_finishedAmount / maxWork) * 100), "Performing diff...");
                                 lastTime = now + 0.1;
                             }
                         }
