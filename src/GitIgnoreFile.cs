@@ -1,14 +1,12 @@
 using System;
 using System.IO;
 using Lidgren.Core;
-using System.Diagnostics.CodeAnalysis;
 using DotNet.Globbing;
 
 namespace DiffCore
 {
 	public class GitIgnoreFile
 	{
-		[SuppressMessage("Style", "IDE0060:Remove unused parameter", Justification = "<Pending>")]
 		enum GitMatchType
 		{
 			/// <summary>
@@ -181,7 +179,7 @@ namespace DiffCore
 			}
 		}
 
-		private static void MakeFileMatch(ReadOnlySpan<char> filePart, [SuppressMessage("Style", "IDE0060:Remove unused parameter", Justification = "<Pending>")] out GitMatchType matchType, [SuppressMessage("Style", "IDE0060:Remove unused parameter", Justification = "<Pending>")] out string matchPattern, [SuppressMessage("Style", "IDE0060:Remove unused parameter", Justification = "<Pending>")] out Glob matchGlob)
+		private static void MakeFileMatch(ReadOnlySpan<char> filePart, out GitMatchType matchType, out string matchPattern, out Glob matchGlob)
 		{
 			matchType = GitMatchType.Any;
 			matchPattern = "";
@@ -229,7 +227,7 @@ namespace DiffCore
 			matchGlob = Glob.Parse(matchPattern);
 		}
 
-		private static void MakeDirMatch(string basePath, ReadOnlySpan<char> dirPart, [SuppressMessage("Style", "IDE0060:Remove unused parameter", Justification = "<Pending>")] out GitMatchType matchType, [SuppressMessage("Style", "IDE0060:Remove unused parameter", Justification = "<Pending>")] out string matchPattern, [SuppressMessage("Style", "IDE0060:Remove unused parameter", Justification = "<Pending>")] out Glob matchGlob)
+		private static void MakeDirMatch(string basePath, ReadOnlySpan<char> dirPart, out GitMatchType matchType, out string matchPattern, out Glob matchGlob)
 		{
 			matchType = GitMatchType.Any;
 			matchPattern = "";
