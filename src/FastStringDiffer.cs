@@ -137,7 +137,6 @@ namespace DiffCore {
 			}
 
 			int best = 0;
-			int bestTmpQ = 0;
 			int Q = edit.RightLength + 1;
 			int qMax = 0;
 			int tMax = 0;
@@ -162,7 +161,7 @@ namespace DiffCore {
 					if (best < 1) {
 						best = 1;
 						qMax = 0;
-						bestTmpQ = t;
+						tMax = t;
 					}
 
 					m_tmp[p] = 1;
@@ -178,7 +177,7 @@ namespace DiffCore {
 						if (z > best) {
 							qMax = q - z + 1;
 							best = z;
-							bestTmpQ = t - z + 1;
+							tMax = t - z + 1;
 						}
 
 						m_tmp[p] = z;
@@ -193,7 +192,7 @@ namespace DiffCore {
 				return 0;
 			}
 
-			lcsLeftIndex = bestTmpQ + edit.LeftIndex;
+			lcsLeftIndex = tMax + edit.LeftIndex;
 			lcsRightIndex = qMax + edit.RightIndex;
 			return best;
 		}

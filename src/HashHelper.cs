@@ -76,7 +76,7 @@ namespace DiffCore
 		// note: not the same as HashIgnoreWhitespace
 		public static uint HashExact(ReadOnlySpan<char> str)
         {
-            if (str == null || str.Length == 0)
+            if (str.Length == 0)
                 return 0;
             var hasher = Hasher.Create();
             hasher.Add(str);
